@@ -1,0 +1,10 @@
+namespace Quanotra.CresusUpdater.HotFixes
+{
+	/// <summary>
+	/// HotFixExecutor runs each implementation and swallows any exception it throws.
+	/// </summary>
+	public interface IHotFix
+	{
+		void Execute();
+	}
+}
