@@ -7,9 +7,21 @@ using ClosedXML.Excel;
 using System.Reflection;
 using System.Threading;
 using System.Diagnostics;
+using XLCellValues = ClosedXML.Excel.XLDataType;
 
 namespace Quanotra.ExcelGen
 {
+    /// <summary>
+    /// Thrown when the Crésus data file holds a tag that does not fit where it stands.
+    /// </summary>
+    public class ParserException : Exception
+    {
+        public ParserException(string message)
+            : base(message)
+        {
+        }
+    }
+
     public static class Extensions
     {
         /// <summary>
