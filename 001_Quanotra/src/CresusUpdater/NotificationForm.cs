@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Windows.Forms;
 using System.Collections.Generic;
+using Quanotra.CresusUpdater;
 
 namespace CresusUpdater
 {

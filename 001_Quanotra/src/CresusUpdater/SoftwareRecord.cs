@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace CresusUpdater
+namespace Quanotra.CresusUpdater
 {
     /// <summary>
     /// The <c>SoftwareRecord</c> element represents information about a
@@ -215,6 +215,59 @@ namespace CresusUpdater
             // Day of year 1 adds no days to the first day of the year, and 32 adds 31. The result
             // is always at midnight.
             return new DateTime (year, 1, 1) + new TimeSpan (dayOfYear - 1, 0, 0, 0);
+        }
+
+        /// <summary>
+        /// Determines whether the update rights of the serial (<see cref="ProductInstallID"/>)
+        /// still run today.
+        /// </summary>
+        /// <returns>
+        /// <c>true</c> if the serial holds a date and today is not after it; otherwise, <c>false</c>.
+        /// </returns>
+        public bool IsSerialWithinLimits()
+        {
+            DateTime? limit = this.GetSerialLimit ();
+
+            return limit.HasValue && DateTime.Today <= limit.Value;
+        }
+
+        /// <summary>
+        /// Gets the date up to which the update rights run, or <c>null</c> when they do not run.
+        /// </summary>
+        public DateTime? GetSerialValidUntil()
+        {
+            return this.IsSerialWithinLimits () ? this.GetSerialLimit () : null;
+        }
+
+        /// <summary>
+        /// Gets the date since which the update rights are past, or <c>null</c> when they still
+        /// run or the serial holds no date.
+        /// </summary>
+        public DateTime? GetSerialInvalidSince()
+        {
+            return this.IsSerialWithinLimits () ? null : this.GetSerialLimit ();
+        }
+
+        /// <summary>
+        /// The update rights run to the date written as the serial's last dash-separated group,
+        /// in the form yyyyMMdd (e.g. "...-20231231"); <c>null</c> when there is no such group.
+        /// </summary>
+        private DateTime? GetSerialLimit()
+        {
+            if (this.ProductInstallID == null)
+            {
+                return null;
+            }
+
+            string[] groups = this.ProductInstallID.Split ('-');
+            DateTime limit;
+
+            if (DateTime.TryParseExact (groups[groups.Length - 1], "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out limit))
+            {
+                return limit;
+            }
+
+            return null;
         }
 
 

@@ -2,13 +2,13 @@ using System;
 using System.Linq;
 using Microsoft.Win32;
 
-namespace CresusUpdater
+namespace Quanotra.CresusUpdater
 {
     /// <summary>
     /// A <see cref="SoftwareUpdate"/> object is used to check if a software
     /// product is up to date and to notify about possible updates.
     /// </summary>
-    internal class SoftwareUpdate
+    public class SoftwareUpdate
     {
         #region Constructors
 

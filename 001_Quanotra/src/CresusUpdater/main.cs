@@ -1,13 +1,12 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using System.Text;
 
-namespace CresusUpdater
+namespace Quanotra.CresusUpdater
 {
-	public enum WarnMode { WarnAgain, WarnOnlyOnNewUpdates }
-
 	static class Program
 	{
 		/// <summary>
@@ -79,7 +78,7 @@ namespace CresusUpdater
 				// Each entry is "key|display name"; the key selects the stored record and the name
 				// is copied onto it.
 				string[] splitProduct = product.Split('|');
-				SoftwareRecord record = UpdateEngine.GetRecord(splitProduct[0]);
+				SoftwareRecord record = UpdateEngine.GetRecord(splitProduct[0], splitProduct[1]);
 				record.ProductName = splitProduct[1];
 				new SoftwareUpdate(record, HandleNewSoftwareAvailable);
 			}
@@ -123,6 +122,39 @@ namespace CresusUpdater
                 our_record.NotifyNewVersion = true;
                 our_record.LastNotificationDate = now;
             }
+		}
+
+		/// <summary>
+		/// "-d" when the user interface is in German, else "": the suffix of the localized pages.
+		/// </summary>
+		public static string LanguageSuffix
+		{
+			get
+			{
+				return CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "de" ? "-d" : "";
+			}
+		}
+
+		/// <summary>
+		/// The message named by the "notification-id" setting, shown once (the form then writes "*"
+		/// there); null when there is none.
+		/// </summary>
+		public static string GetUserMessages()
+		{
+			string id = UpdateEngine.ReadSetting("notification-id");
+			if (id == null || id == "*")
+			{
+				return null;
+			}
+			return WebReader.ReadTemplate(string.Concat("http://www.vendor.example/load/updater-message-", id, LanguageSuffix, ".txt"), exitOnError: false);
+		}
+
+		/// <summary>
+		/// The vendor's notification page; null when there is none.
+		/// </summary>
+		public static string GetNotificationMessage()
+		{
+			return WebReader.ReadTemplate(string.Concat("http://www.vendor.example/load/updater-notification", LanguageSuffix, ".htm"), exitOnError: false);
 		}
 
 		public static bool ForceUpdate { get; set; }

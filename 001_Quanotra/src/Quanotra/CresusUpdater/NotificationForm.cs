@@ -19,7 +19,7 @@ namespace Quanotra.CresusUpdater
 
             string url = string.Concat ("http://www.vendor.example/load/updater-template-01", Program.LanguageSuffix, ".htm");
 
-            this.htmlTemplate = WebReader.ReadTemplate (url, suppressErrors: true);
+            this.htmlTemplate = WebReader.ReadTemplate (url, exitOnError: false);
 
             //	Prépare un document HTML vide...
             this.webBrowser.Navigate ("about:blank");
@@ -159,7 +159,7 @@ namespace Quanotra.CresusUpdater
         {
             var url = string.Concat ("http://www.vendor.example/load/updater-message", Program.LanguageSuffix, ".htm");
 
-            var rawHtml = WebReader.ReadTemplate (url, suppressErrors: true);
+            var rawHtml = WebReader.ReadTemplate (url, exitOnError: false);
             var html = rawHtml.Replace ("$message$", message);
 
             this.webBrowser.DocumentText = html;
