@@ -4,7 +4,8 @@
 Serves http on 127.0.0.1:80 and https on 127.0.0.1:443; stubs/start runs it:
   GET  /load/<name>                       the file stubs/www/load/<name>, 404 when absent
   GET  /updates?software=<s>&version=<v>  the newest version of <s> in stubs/catalog.txt, 404 for an unknown one
-  POST /telemetry?customer=<c>&app=<a>    stores the body as a file in the telemetry folder, 200
+  POST /telemetry?customer=<c>&app=<a>    stores the body as a file in the telemetry folder, 200;
+                                          400 without a customer code
 
 Usage: server.py CERT KEY TELEMETRY_FOLDER
 """
@@ -66,6 +67,8 @@ class Handler(http.server.BaseHTTPRequestHandler):
             return self.answer(404, b"not found")
         customer = "".join(c for c in query.get("customer", [""])[0] if c.isalnum() or c == "-")
         app = "".join(c for c in query.get("app", [""])[0] if c.isalnum())
+        if not customer:
+            return self.answer(400, b"customer code missing")
         with Handler.lock:
             Handler.counter += 1
             name = "%d-%04d-%s-%s.xml" % (time.time_ns(), Handler.counter, customer, app)

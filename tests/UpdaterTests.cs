@@ -5,10 +5,13 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Quanotra.CresusUpdater;
+using Quanotra.CresusUpdater.HotFixes;
 using Xunit;
 
 namespace Quanotra.Tests
@@ -26,6 +29,8 @@ namespace Quanotra.Tests
         readonly string cwd = Environment.CurrentDirectory;
         readonly string settings;
         readonly string moreSettings;
+        readonly string history;
+        readonly string safeSettings;
 
         public UpdaterTests()
         {
@@ -37,6 +42,10 @@ namespace Quanotra.Tests
             settings = Path.Combine(Folders.GetLocalAppData(), "CresusUpdater.settings");
             moreSettings = Path.Combine(Folders.GetLocalAppData(), "CresusUpdater-01.settings");
             Folders.Ensure(Folders.GetLocalAppData());
+            history = Path.Combine(Folders.GetLocalAppData(), "History");
+            Directory.CreateDirectory(history);
+            safeSettings = Path.Combine(Folders.GetAppData(), "Crésus Safe", "cryptobackup-settings.ini");
+            Directory.CreateDirectory(Path.GetDirectoryName(safeSettings));
         }
 
         public void Dispose()
@@ -112,12 +121,33 @@ namespace Quanotra.Tests
             return shown;
         }
 
+        /// <summary>
+        /// Crésus Safe's settings: the lines, then SIGN, the SHA-512 of the lines that it checks.
+        /// </summary>
+        static string Signed(string lines)
+        {
+            using (var sha = SHA512.Create())
+            {
+                return lines + "SIGN:" + Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(lines))) + "\n";
+            }
+        }
+
+        const string HistoryXml = "<?xml version=\"1.0\"?>\r\n<FileDescription ver=\"2\">\r\n  <File name=\"103dc9f3e1\">\r\n    <Open  at = \"2026-12-01 10:00\" />\r\n  </File>\r\n</FileDescription>\r\n";
+
+        static string[] Telemetry()
+        {
+            return Directory.GetFiles("/var/lib/quanotra-stubs/telemetry");
+        }
+
         [Fact]
-        public void StartRelaunchesACopyThatSavesTheVersions()
+        public void StartRelaunchesACopyThatSavesTheVersionsAndSendsTelemetry()
         {
             Product("Cresus", "12.0.3.1000", "CC-1");
             Product("Cresus Salaires", "11.5.2.100", "CS-1");
             File.WriteAllLines(settings, new[] { "warn-mode:WarnAgain", "rec:Compta|12.0.3|12.1.0|" + Today() });
+            File.WriteAllText(safeSettings, Signed("[Backup]\nCRED:www.quanotra.ch:4711\nPATH:/data\n"));
+            File.WriteAllText(Path.Combine(history, "a.history"), HistoryXml);
+            var sent = Telemetry();
 
             var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CresusUpdater.exe");
             var info = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardInput = true };
@@ -150,6 +180,46 @@ namespace Quanotra.Tests
             Assert.Contains("rec:Compta|12.0.3|12.1.0|" + Today(), lines);
             Assert.Contains("rec:Sal|11.5.2|11.5.2|1.1", lines);
             Assert.False(File.Exists(Path.Combine(dir, "page.html")));
+
+            Assert.Equal(Signed("[Backup]\nCRED:ftp.quanotra.ch:4711\nPATH:/data\n"), File.ReadAllText(safeSettings));
+            Assert.False(File.Exists(Path.Combine(history, "a.history")));
+            var received = Telemetry().Except(sent).Select(File.ReadAllText).ToList();
+            Assert.Equal(2, received.Count);
+            Assert.Contains("<FileDescription ver=\"2\"><File><Open at=\"2026-12-01 10:00\"/></File></FileDescription>", received);
+            var products = received.Single(r => r.StartsWith("<InstalledProducts machine="));
+            Assert.Contains("<Product type=\"compta\" ver=\"12.0.3.1000\" lic=\"CC-1\"/><Product type=\"sal\" ver=\"11.5.2.100\" lic=\"CS-1\"/></InstalledProducts>", products);
+            Assert.Equal(2, products.Split(new[] { "<Product " }, StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
+        public void HotFixLeavesUnverifiedOrUnchangedFilesAlone()
+        {
+            var forged = Signed("[Backup]\nCRED:www.quanotra.ch:4711\n").Replace("CRED:www.quanotra.ch:4711", "CRED:www.quanotra.ch:4712");
+            File.WriteAllText(safeSettings, forged);
+            HotFixExecutor.Execute();
+            Assert.Equal(forged, File.ReadAllText(safeSettings));
+
+            var unchanged = Signed("[Backup]\nCRED:ftp.quanotra.ch:4711\n").Replace("\n", "\r\n");
+            File.WriteAllText(safeSettings, unchanged);
+            HotFixExecutor.Execute();
+            Assert.Equal(unchanged, File.ReadAllText(safeSettings));
+        }
+
+        [Fact]
+        public void FailedUploadKeepsRecentHistoryOnly()
+        {
+            File.WriteAllText(Path.Combine(history, "recent.history"), HistoryXml);
+            File.WriteAllText(Path.Combine(history, "old.history"), HistoryXml);
+            File.SetLastWriteTimeUtc(Path.Combine(history, "old.history"), DateTime.UtcNow.AddDays(-91));
+            var collector = new TelemetryCollector();
+            collector.Collect();
+
+            // No customer code: the server refuses the upload.
+            collector.UploadData("/machine/os");
+            TelemetryCollector.WaitForUpload();
+
+            Assert.True(File.Exists(Path.Combine(history, "recent.history")));
+            Assert.False(File.Exists(Path.Combine(history, "old.history")));
         }
 
         [Fact]

@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Text;
+using Quanotra.CresusUpdater.HotFixes;
 
 namespace Quanotra.CresusUpdater
 {
@@ -60,6 +64,8 @@ namespace Quanotra.CresusUpdater
 			Debug.WriteLine("Starting from " + thisAppPath);
 			Debug.WriteLine("Command line: " + Environment.CommandLine);
 
+			HotFixExecutor.Execute();
+
 
 			string[] products = new string[] { 
                                                  "AV|Crésus Achats Ventes",
@@ -72,6 +78,7 @@ namespace Quanotra.CresusUpdater
                                                  "NMC|Crésus Comptabilité NMC",
                                                  "Sal|Crésus Salaires" };
 			UpdateEngine = new UpdateEngine();
+			var updates = new List<SoftwareUpdate>();
 
 			foreach (string product in products)
 			{
@@ -80,8 +87,21 @@ namespace Quanotra.CresusUpdater
 				string[] splitProduct = product.Split('|');
 				SoftwareRecord record = UpdateEngine.GetRecord(splitProduct[0], splitProduct[1]);
 				record.ProductName = splitProduct[1];
-				new SoftwareUpdate(record, HandleNewSoftwareAvailable);
+				updates.Add(new SoftwareUpdate(record, HandleNewSoftwareAvailable));
 			}
+
+			// Telemetry (history files, installed products) is sent in the background; the upload
+			// is waited for once the settings are saved.
+			string machineId = string.Format("{0}/{1}/{2}", UpdateEngine.MachineGuid, Environment.MachineName, Environment.OSVersion.Version);
+			var telemetryThread = new Thread(() =>
+			{
+				var collector = new TelemetryCollector();
+				collector.Collect();
+				TelemetryCollector.CollectSoftwares(updates.Where(update => update.VersionChecker != null), machineId);
+				collector.UploadData(machineId);
+			});
+			telemetryThread.IsBackground = true;
+			telemetryThread.Start();
 
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
@@ -89,6 +109,7 @@ namespace Quanotra.CresusUpdater
 			// Runs a message loop with no main form; settings are saved only after the loop ends.
 			Application.Run();
 			UpdateEngine.SaveSettings();
+			TelemetryCollector.WaitForUpload();
 		}
 
 		private static void HandleNewSoftwareAvailable(SoftwareUpdate update)
