@@ -93,15 +93,13 @@ namespace Quanotra.CresusUpdater
 			// Telemetry (history files, installed products) is sent in the background; the upload
 			// is waited for once the settings are saved.
 			string machineId = string.Format("{0}/{1}/{2}", UpdateEngine.MachineGuid, Environment.MachineName, Environment.OSVersion.Version);
-			var telemetryThread = new Thread(() =>
+			new Thread(() =>
 			{
 				var collector = new TelemetryCollector();
 				collector.Collect();
 				TelemetryCollector.CollectSoftwares(updates.Where(update => update.VersionChecker != null), machineId);
 				collector.UploadData(machineId);
-			});
-			telemetryThread.IsBackground = true;
-			telemetryThread.Start();
+			}) { IsBackground = true }.Start();
 
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
