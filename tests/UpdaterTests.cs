@@ -169,7 +169,7 @@ namespace Quanotra.Tests
                 catch (IOException) { return false; }
                 catch (UnauthorizedAccessException) { return false; }
             });
-            Assert.True(Directory.GetFiles(dir, "*.exe").Length == 1);
+            Assert.Single(Directory.GetFiles(dir, "*.exe"));
             while (copyRuns() && watch.Elapsed.TotalSeconds < 60)
             {
                 Thread.Sleep(200);
