@@ -192,8 +192,13 @@ namespace Quanotra.Tests
         }
 
         [Fact]
-        public void HotFixLeavesUnverifiedOrUnchangedFilesAlone()
+        public void HotFixSignatureRules()
         {
+            // The SIGN covers the lines that are not empty.
+            File.WriteAllText(safeSettings, Signed("[Backup]\nCRED:www.quanotra.ch:4711\n").Insert(9, "\n"));
+            HotFixExecutor.Execute();
+            Assert.Equal(Signed("[Backup]\nCRED:ftp.quanotra.ch:4711\n").Insert(9, "\n"), File.ReadAllText(safeSettings));
+
             var forged = Signed("[Backup]\nCRED:www.quanotra.ch:4711\n").Replace("CRED:www.quanotra.ch:4711", "CRED:www.quanotra.ch:4712");
             File.WriteAllText(safeSettings, forged);
             HotFixExecutor.Execute();
@@ -220,6 +225,12 @@ namespace Quanotra.Tests
 
             Assert.True(File.Exists(Path.Combine(history, "recent.history")));
             Assert.False(File.Exists(Path.Combine(history, "old.history")));
+
+            // Without an upload, the wait ends by itself.
+            var domain = AppDomain.CreateDomain("no upload", null, AppDomain.CurrentDomain.SetupInformation);
+            var wait = new Thread(() => domain.DoCallBack(TelemetryCollector.WaitForUpload)) { IsBackground = true };
+            wait.Start();
+            Assert.True(wait.Join(30000));
         }
 
         [Fact]
@@ -241,6 +252,15 @@ namespace Quanotra.Tests
             var lines = File.ReadAllLines(settings);
             Assert.Equal("warn-mode:WarnOnlyOnNewUpdates", lines[0]);
             Assert.Contains("rec:Compta|12.0.3|12.1.0|" + Today(), lines);
+        }
+
+        [Fact]
+        public void WindowOpensWhenPageHtmlCannotBeWritten()
+        {
+            Product("Cresus", "12.0.3.1000", "CC-1");
+            // No file can be created in /proc, even by root.
+            Environment.CurrentDirectory = "/proc";
+            Assert.NotNull(RunWindow("fr-CH", f => { }));
         }
 
         [Fact]
@@ -338,6 +358,7 @@ namespace Quanotra.Tests
             Product("Cresus", "12.0.3.1000", "CC-1");
             Product("Cresus Salaires", "11.5.2.100", "CS-1");
             Product("Cresus Facturation", "13.0.0.8 Demo", "CF-1");
+            Product("Cresus Graphe", "5.0", "CG-1");
             ProgramType.GetProperty("UpdateEngine").SetValue(null, new UpdateEngine());
 
             var fresh = Check("Compta", null, 100);
@@ -355,6 +376,8 @@ namespace Quanotra.Tests
             Assert.True(Check("Compta", "12.1.0", 6).NotifyNewVersion);
             Assert.False(Check("Compta", "12.1.0", 6, WarnMode.WarnOnlyOnNewUpdates).NotifyNewVersion);
             Assert.True(Check("Compta", "12.1.0", 1, force: true).NotifyNewVersion);
+
+            Assert.Equal("5.0", Check("Graphe", null, 100).InstalledVersion);
 
             var demo = Check("Fact", null, 100);
             Assert.False(demo.NotifyNewVersion);

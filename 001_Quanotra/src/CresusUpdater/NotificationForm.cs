@@ -22,7 +22,7 @@ namespace CresusUpdater
             this.InitializeComponent ();
 
             WebClient webClient = new WebClient ();
-            // The template is downloaded to a temporary file and then read back. If the download
+            // The template is downloaded to a temporary file, read back and deleted. If the download
             // fails, the process ends with exit code 1 before the form is shown.
             string tempFileName = Path.GetTempFileName ();
 
@@ -35,7 +35,9 @@ namespace CresusUpdater
 				System.Diagnostics.Trace.WriteLine ("Exception: " + ex.Message);
 				System.Environment.Exit (1);
 			}
+            webClient.Dispose ();
             this.htmlTemplate = File.ReadAllText (tempFileName);
+            File.Delete (tempFileName);
 
             // Loads an empty page so the browser has a document before the real content is set on
             // the first timer tick.

@@ -165,7 +165,7 @@ namespace Quanotra.CresusUpdater
 			{
 				return null;
 			}
-			return WebReader.ReadTemplate(string.Concat("http://www.vendor.example/load/updater-message-", id, LanguageSuffix, ".txt"), exitOnError: false);
+			return WebReader.ReadTemplate(string.Concat("https://www.vendor.example/load/updater-message-", id, LanguageSuffix, ".txt"), exitOnError: false);
 		}
 
 		/// <summary>
@@ -173,7 +173,7 @@ namespace Quanotra.CresusUpdater
 		/// </summary>
 		public static string GetNotificationMessage()
 		{
-			return WebReader.ReadTemplate(string.Concat("http://www.vendor.example/load/updater-notification", LanguageSuffix, ".htm"), exitOnError: false);
+			return WebReader.ReadTemplate(string.Concat("https://www.vendor.example/load/updater-notification", LanguageSuffix, ".htm"), exitOnError: false);
 		}
 
 		public static bool ForceUpdate { get; set; }

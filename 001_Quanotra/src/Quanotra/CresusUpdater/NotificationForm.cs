@@ -17,7 +17,7 @@ namespace Quanotra.CresusUpdater
         {
             this.InitializeComponent ();
 
-            string url = string.Concat ("http://www.vendor.example/load/updater-template-01", Program.LanguageSuffix, ".htm");
+            string url = string.Concat ("https://www.vendor.example/load/updater-template-01", Program.LanguageSuffix, ".htm");
 
             this.htmlTemplate = WebReader.ReadTemplate (url, exitOnError: false);
 
@@ -138,7 +138,14 @@ namespace Quanotra.CresusUpdater
 
             var html = this.GenerateHtmlPage (updates);
             this.webBrowser.DocumentText = html;
-            File.WriteAllText (@"page.html", html);
+            try
+            {
+                File.WriteAllText (@"page.html", html);
+            }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Trace.WriteLine ("Exception: " + ex.Message);
+            }
 
             this.Show ();
 
@@ -157,7 +164,7 @@ namespace Quanotra.CresusUpdater
 
         private void DisplayUserMessages(string message)
         {
-            var url = string.Concat ("http://www.vendor.example/load/updater-message", Program.LanguageSuffix, ".htm");
+            var url = string.Concat ("https://www.vendor.example/load/updater-message", Program.LanguageSuffix, ".htm");
 
             var rawHtml = WebReader.ReadTemplate (url, exitOnError: false);
             var html = rawHtml.Replace ("$message$", message);

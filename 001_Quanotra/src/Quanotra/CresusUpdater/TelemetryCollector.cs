@@ -29,9 +29,9 @@ namespace Quanotra.CresusUpdater
 		/// </summary>
 		public static void WaitForUpload()
 	{
-		// Blocks without a timeout. The semaphore starts at zero, so this returns only after
-		// UploadData has released it.
-		TelemetryCollector.semaphore.WaitOne();
+		// The semaphore starts at zero, so this returns once UploadData has released it, or after
+		// 10 seconds when no upload ends by then.
+		TelemetryCollector.semaphore.WaitOne(TimeSpan.FromSeconds(10));
 	}
 
 		/// <summary>

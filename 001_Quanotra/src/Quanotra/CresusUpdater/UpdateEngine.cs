@@ -189,10 +189,11 @@ namespace Quanotra.CresusUpdater
 	{
 	return version;
 	}
-	return string.Join(".", version.Split(new char[]
+	string[] parts = version.Split(new char[]
 	{
 	'.'
-	}), 0, 3);
+	});
+	return string.Join(".", parts, 0, Math.Min(3, parts.Length));
 	}
 
 		/// <summary>

@@ -74,6 +74,7 @@ namespace Quanotra.CresusUpdater
 	{
 	statusCode = httpWebResponse.StatusCode;
 	detailedError = connectionMode + " " + ex.Message;
+	httpWebResponse.Close();
 	return null;
 	}
 	// No HTTP response, so the request is retried once through the default system proxy. The first
@@ -105,6 +106,7 @@ namespace Quanotra.CresusUpdater
 	{
 	statusCode = errorResponse.StatusCode;
 	detailedError = detailedError + connectionMode + " " + retryException.Message;
+	errorResponse.Close();
 	}
 	else
 	{

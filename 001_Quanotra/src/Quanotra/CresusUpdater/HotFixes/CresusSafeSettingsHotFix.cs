@@ -76,8 +76,8 @@ namespace Quanotra.CresusUpdater.HotFixes
 				// A file whose current signature does not verify is left untouched.
 				if (ComputeSignature(verifyString) == readSignature)
 				{
-					// Compute the new signature and add it
-					verifyString = string.Join("\n", newLines) + "\n";
+					// Compute the new signature over the same lines as the verification and add it
+					verifyString = string.Join("\n", newLines.FindAll(line => line.Length > 0)) + "\n";
 					var signature = ComputeSignature(verifyString);
 					newLines.Add("SIGN:" + signature);
 
