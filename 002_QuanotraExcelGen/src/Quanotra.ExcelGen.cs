@@ -397,15 +397,23 @@ namespace Quanotra.ExcelGen
             var sw = new Stopwatch();
             sw.Start();
 
-            if (File.Exists(outputPath))
+            try
             {
-                // File.Move fails if the target exists, so any old output has to be deleted first.
-                // If the save then fails, the old output is already gone.
-                File.Delete(outputPath);
+                if (File.Exists(outputPath))
+                {
+                    // File.Move fails if the target exists, so any old output has to be deleted first.
+                    // If the save then fails, the old output is already gone.
+                    File.Delete(outputPath);
+                }
+                this.workbook.SaveAs(tempfile);
+                System.Console.WriteLine("Written Excel workbook in {0} ms", sw.ElapsedMilliseconds);
+                File.Move(tempfile, outputPath);
             }
-            this.workbook.SaveAs(tempfile);
-            System.Console.WriteLine("Written Excel workbook in {0} ms", sw.ElapsedMilliseconds);
-            File.Move(tempfile, outputPath);
+            finally
+            {
+                // The temporary file is still there when the save or the move failed.
+                File.Delete(tempfile);
+            }
         }
 
         public void ReadCresusData(string cresusDataPath)
