@@ -28,10 +28,7 @@ namespace Quanotra.CresusUpdater
 		/// </summary>
 		public static void Ensure(string path)
 		{
-			if (!Directory.Exists(path))
-			{
-				Directory.CreateDirectory(path);
-			}
+			Directory.CreateDirectory(path);
 		}
 
 		private static string GetQuanotraFolder(Environment.SpecialFolder folder)
