@@ -22,8 +22,8 @@ namespace CresusUpdater
 
             //	Build the path in the user directory:
             string appUser  = Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData);
-            string appEpsit = Path.Combine (appUser, "Quanotra");
-            this.settingsPath = Path.Combine (appEpsit, "CresusUpdater.settings");
+            string appQuanotra = Path.Combine (appUser, "Quanotra");
+            this.settingsPath = Path.Combine (appQuanotra, "CresusUpdater.settings");
 
             //	Ensure that the directory exists:
             try
@@ -31,9 +31,9 @@ namespace CresusUpdater
                 // Without this folder File.WriteAllLines in SaveSettings cannot create the file.
                 // If the folder cannot be created, the process ends with exit code 1 before any
                 // settings are read.
-                if (Directory.Exists (appEpsit) == false)
+                if (Directory.Exists (appQuanotra) == false)
                 {
-                    Directory.CreateDirectory (appEpsit);
+                    Directory.CreateDirectory (appQuanotra);
                 }
             }
             catch (System.Exception ex)

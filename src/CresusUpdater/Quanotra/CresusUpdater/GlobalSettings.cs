@@ -12,7 +12,7 @@ namespace Quanotra.CresusUpdater
 	public class GlobalSettings
 	{
 		private readonly string path;
-		private readonly string macPath;
+		private readonly string localPath;
 		private Guid machineGuid;
 
 		public GlobalSettings()
@@ -22,7 +22,7 @@ namespace Quanotra.CresusUpdater
 	this.path = Path.Combine(commonFolder, "CresusUpdater (global).settings");
 	string localFolder = Path.Combine(Environment.GetFolderPath(
 		Environment.SpecialFolder.LocalApplicationData), "Quanotra");
-	this.macPath = Path.Combine(localFolder, "CresusUpdater (global).settings");
+	this.localPath = Path.Combine(localFolder, "CresusUpdater (global).settings");
 	}
 
 		public Guid MachineGuid
@@ -43,9 +43,9 @@ namespace Quanotra.CresusUpdater
 	{
 	this.LoadMachineId(prefix, this.path);
 	}
-	else if (File.Exists(this.macPath))
+	else if (File.Exists(this.localPath))
 	{
-	this.LoadMachineId(prefix, this.macPath);
+	this.LoadMachineId(prefix, this.localPath);
 	}
 	}
 	catch (Exception ex)
@@ -65,7 +65,7 @@ namespace Quanotra.CresusUpdater
 	{
 	try
 	{
-	this.SaveMachineId(prefix, this.macPath);
+	this.SaveMachineId(prefix, this.localPath);
 	}
 	catch (Exception saveException)
 	{
@@ -77,7 +77,7 @@ namespace Quanotra.CresusUpdater
 	return this.machineGuid != Guid.Empty;
 	}
 
-		private void SaveMachineId(object prefix, string path)
+		private void SaveMachineId(string prefix, string path)
 	{
 	List<string> list = new List<string>();
 	list.Add(prefix + this.machineGuid.ToString());

@@ -253,7 +253,7 @@ namespace Quanotra.CresusUpdater
 
         private static string PatchFormSubmit(string template)
         {
-            if (ProcessHelper.IsUserRunningAdAdmin ())
+            if (ProcessHelper.IsUserRunningAsAdmin ())
             {
                 return template;
             }

@@ -8,7 +8,7 @@ namespace Quanotra.CresusUpdater
 		/// <summary>
 		/// Whether the current user belongs to the Administrators role.
 		/// </summary>
-		public static bool IsUserRunningAdAdmin()
+		public static bool IsUserRunningAsAdmin()
 		{
 			var principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
 			return principal.IsInRole(WindowsBuiltInRole.Administrator);
