@@ -20,7 +20,6 @@ namespace Quanotra.CresusUpdater
 		static void Main(string[] args)
 		{
 			string thisAppPath = Environment.GetCommandLineArgs()[0];
-			string thisAppName = Path.GetFileName(thisAppPath);
 
 			// Without "-relaunched" as the first argument, the program copies its own executable
 			// to a temporary file, starts that copy and exits, so the running process no longer
@@ -119,11 +118,11 @@ namespace Quanotra.CresusUpdater
 			VersionChecker our_version = update.VersionChecker;
 			DateTime now = DateTime.Now;
 
-			var new_installed = UpdateEngine.FormatVersion(our_version.NewerVersion);
-			var real_installed = UpdateEngine.FormatVersion(our_version.CurrentVersion);
+			var newVersion = UpdateEngine.FormatVersion(our_version.NewerVersion);
+			var installedVersion = UpdateEngine.FormatVersion(our_version.CurrentVersion);
 			// Versions are compared as formatted strings, not numerically.
-			bool isNewVersion = new_installed != real_installed;
-            bool seenNewVersion = our_record.AvailableVersion != new_installed;
+			bool isNewVersion = newVersion != installedVersion;
+            bool seenNewVersion = our_record.AvailableVersion != newVersion;
 			// Repeat notices need more than 5 days since the last one, unless the mode suppresses
 			// repeats entirely.
 			var warnTime = (now - our_record.LastNotificationDate).TotalDays > 5;
@@ -131,8 +130,8 @@ namespace Quanotra.CresusUpdater
             {
                 warnTime = false;
             }
-			our_record.InstalledVersion = real_installed;
-			our_record.AvailableVersion = new_installed;
+			our_record.InstalledVersion = installedVersion;
+			our_record.AvailableVersion = newVersion;
             // Only a different newer version triggers a notice, and only if it is newly seen, the
             // repeat interval passed, or an update is forced.
             if (isNewVersion && (seenNewVersion || warnTime || ForceUpdate))
