@@ -130,8 +130,7 @@ namespace Quanotra.CresusUpdater
 		mnemonic, version, installId);
 	}
 	stringBuilder.Append("</InstalledProducts>");
-	string data = stringBuilder.ToString();
-	TelemetryClient.SendTelemetry(customerCode, "updater", data);
+	TelemetryClient.SendTelemetry(customerCode, "updater", stringBuilder.ToString());
 	}
 
 		private string GetPayload()
@@ -173,10 +172,9 @@ namespace Quanotra.CresusUpdater
 	string[] files = Directory.GetFiles(Path.Combine(Folders.GetLocalAppData(), "History"),
 		"*.history");
 	DateTime utcNow = DateTime.UtcNow;
-	string[] historyFiles = files;
-	for (int i = 0; i < historyFiles.Length; i++)
+	for (int i = 0; i < files.Length; i++)
 	{
-	string file = historyFiles[i];
+	string file = files[i];
 	DateTime creationTimeUtc = File.GetCreationTimeUtc(file);
 	if ((utcNow - creationTimeUtc).TotalDays > 90.0)
 	{
@@ -195,8 +193,7 @@ namespace Quanotra.CresusUpdater
 	string data = TelemetryCollector.ReadData(path);
 	// Null or empty data (unreadable file or no FileDescription) is skipped. A path already
 	// collected is not added again, so repeated Collect calls do not duplicate the payload.
-	if (!string.IsNullOrEmpty(data) && this.infos.FindIndex((TelemetryCollector.HistoryInfo x) =>
-		x.Path == path) < 0)
+	if (!string.IsNullOrEmpty(data) && this.infos.FindIndex(x => x.Path == path) < 0)
 	{
 	lock (this.infos)
 	{
@@ -207,21 +204,19 @@ namespace Quanotra.CresusUpdater
 
 		private static string ReadData(string path)
 	{
-	string result;
 	try
 	{
 	// Whitespace is collapsed first, so the header test and the "<File name=" search see
 	// single-spaced text. RemoveFileName passes a null from RemoveXmlHeader through.
-	result = TelemetryCollector.RemoveFileName(
+	return TelemetryCollector.RemoveFileName(
 		TelemetryCollector.RemoveXmlHeader(
 			TelemetryCollector.SanitizeData(File.ReadAllText(path, Encoding.UTF8))));
 	}
 	catch (Exception ex)
 	{
 	System.Diagnostics.Trace.WriteLine(ex.Message);
-	result = null;
+	return null;
 	}
-	return result;
 	}
 
 		private static string RemoveXmlHeader(string xml)
@@ -276,10 +271,9 @@ namespace Quanotra.CresusUpdater
 	StringBuilder stringBuilder = new StringBuilder();
 	bool afterSeparator = true;
 	bool insideQuotes = false;
-	string input = data;
-	for (int i = 0; i < input.Length; i++)
+	for (int i = 0; i < data.Length; i++)
 	{
-	char c = input[i];
+	char c = data[i];
 	if (char.IsWhiteSpace(c))
 	{
 	if (!afterSeparator)
@@ -335,10 +329,9 @@ namespace Quanotra.CresusUpdater
 	return "";
 	}
 	StringBuilder stringBuilder = new StringBuilder();
-	string input = field;
-	for (int i = 0; i < input.Length; i++)
+	for (int i = 0; i < field.Length; i++)
 	{
-	char c = input[i];
+	char c = field[i];
 	if (char.IsLetterOrDigit(c) || c == '-' || c == '.' || c == '*' || c == ':' || c == '/')
 	{
 	stringBuilder.Append(c);

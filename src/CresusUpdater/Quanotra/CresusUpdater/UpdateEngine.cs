@@ -208,14 +208,13 @@ namespace Quanotra.CresusUpdater
 	'.'
 	});
 	long result = 0L;
-	string[] items = parts;
-	for (int i = 0; i < items.Length; i++)
+	for (int i = 0; i < parts.Length; i++)
 	{
-	string s = items[i];
+	string s = parts[i];
 	int value;
 	if (int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out value))
 	{
-	result += (long)value;
+	result += value;
 	}
 	result *= 10000L;
 	}

@@ -85,7 +85,6 @@ namespace Quanotra.CresusUpdater
 	connectionMode = ErrorMessages.WithProxy;
 	webResponse = webRequest.GetResponse();
 	}
-	string result;
 	using (Stream responseStream = webResponse.GetResponseStream())
 	{
 	// Always decoded as UTF-8, whatever charset the response declares.
@@ -95,9 +94,8 @@ namespace Quanotra.CresusUpdater
 	webResponse.Close();
 	statusCode = HttpStatusCode.OK;
 	detailedError = "";
-	result = content;
+	return content;
 	}
-	return result;
 	}
 	catch (WebException retryException)
 	{
