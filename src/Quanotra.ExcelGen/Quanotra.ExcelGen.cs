@@ -186,8 +186,6 @@ namespace Quanotra.ExcelGen
             Console.WriteLine("Crésus ExcelGen {0}", version);
             Console.WriteLine();
 
-            var curDir = Environment.CurrentDirectory;
-
             // check command-line parameters
             if (args.Length != 3 && args.Length != 4)
             {
@@ -622,7 +620,6 @@ namespace Quanotra.ExcelGen
                 var j = 1;
                 foreach (var str in strs)
                 {
-                    var val = str;
                     // The type is set both before and after SetValue so that the first two columns
                     // stay text (for example, account numbers keep their leading zeros) and the
                     // remaining columns become numbers, whatever type SetValue inferred.
@@ -631,7 +628,7 @@ namespace Quanotra.ExcelGen
                     {
                         worksheet.Cell(i, j).SetDataType(XLCellValues.Number);
                     }
-                    worksheet.Cell(i, j).SetValue(val);
+                    worksheet.Cell(i, j).SetValue(str);
                     if (j <= 2) worksheet.Cell(i, j).SetDataType(XLCellValues.Text);
                     else
                     {
@@ -658,11 +655,10 @@ namespace Quanotra.ExcelGen
                 var j = 1;
                 foreach (var str in strs)
                 {
-                    var val = str;
                     // Only column 1 is forced to text. The other columns keep the type ClosedXML
                     // infers from the string.
                     if (j <= 1) worksheet.Cell(i, j).SetDataType(XLCellValues.Text);
-                    worksheet.Cell(i, j).SetValue(val);
+                    worksheet.Cell(i, j).SetValue(str);
                     if (j <= 1) worksheet.Cell(i, j).SetDataType(XLCellValues.Text);
                     j++;
                 }
@@ -691,8 +687,7 @@ namespace Quanotra.ExcelGen
                     }
                     else
                     {
-                        var s = cell.GetString();
-                        contents[i, j] = s;
+                        contents[i, j] = cell.GetString();
                     }
                 }
 
